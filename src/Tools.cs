@@ -41,9 +41,10 @@ namespace ZenneZa
                             foreach (string s2 in rk4.GetSubKeyNames())
                             {
                                 RegistryKey rk5 = rk4.OpenSubKey(s2);
-                                // An instance without a "Device Parameters" key makes rk6 null and
-                                // throws, which aborts the whole search.
+                                // An instance without a "Device Parameters" key is skipped.
                                 RegistryKey rk6 = rk5.OpenSubKey("Device Parameters");
+                                if (rk6 == null)
+                                    continue;
                                 System.Diagnostics.Trace.WriteLine("Tools:42 lines,Device Parameters:" + rk6.Name + "\tStatus:true");
                                 comports.Add((string)rk6.GetValue("PortName"));
                                 System.Diagnostics.Trace.WriteLine("Tools:44 lines,PortName:" + (string)rk6.GetValue("PortName") + "\tStatus:true");
