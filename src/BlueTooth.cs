@@ -151,16 +151,23 @@ namespace ZenneZa
             }
         }
         /// <summary>
-        /// A serial read can hold part of a frame or several frames. Each read is parsed as exactly
-        /// one frame, starting at byte 0.
+        /// Bytes received and not yet parsed: the start of a frame that the next read completes.
+        /// </summary>
+        private List<byte> received = new List<byte>();
+        /// <summary>
+        /// A serial read can hold part of a frame or several frames. Each complete frame is cut by
+        /// its length byte (byte 2, plus 3 for the first three bytes) and parsed on its own.
         /// </summary>
         void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             int count = port.BytesToRead;
             byte[] bytes = new byte[count];
             port.Read(bytes, 0, count);
-            if (bytes.Length > 0)
+            received.AddRange(bytes);
+            while (received.Count >= 3 && received.Count >= received[2] + 3)
             {
+                bytes = received.GetRange(0, received[2] + 3).ToArray();
+                received.RemoveRange(0, bytes.Length);
                 BlueToothBaseObjcs bleobjc = new BlueToothBaseObjcs(bytes);
                 var data = bleobjc.Data;
                 if (isdebug)
@@ -178,7 +185,8 @@ namespace ZenneZa
                         if (DiscoveryChanged != null)
                         {
                             var args = new object[] { this, bleobjc.DevName, bleobjc.DevAddress };
-                            DelegateInvoke(DiscoveryChanged, args);
+                            if (!DelegateInvoke(DiscoveryChanged, args))
+                                DiscoveryChanged(this, bleobjc.DevName, bleobjc.DevAddress);
                         }
                         break;
                     case BlueCmdCode.HandleValueNotification:
@@ -193,8 +201,7 @@ namespace ZenneZa
                         {
                             var args = new object[] { this, bleobjc.DataValue, bleobjc.Handle };
                             // If marshalling was not needed, the handler is called directly on
-                            // this thread. DiscoveryChanged and EventChanged have no such
-                            // fallback, so a handler without a UI target never receives them.
+                            // this thread, as for DiscoveryChanged and EventChanged.
                             bool isD = DelegateInvoke(DataChanged, args);
                             if (!isD)
                             {
@@ -248,7 +255,8 @@ namespace ZenneZa
                 if (EventChanged != null)
                 {
                     var args = new object[] { this, bleobjc.Event, bleobjc.Status };
-                    DelegateInvoke(EventChanged, args);
+                    if (!DelegateInvoke(EventChanged, args))
+                        EventChanged(this, bleobjc.Event, bleobjc.Status);
                 }
             }
         }//port_DataReceived
