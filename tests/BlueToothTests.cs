@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using Xunit;
+using ZenneZa.Stubs;
+
+namespace ZenneZa.Tests
+{
+    /// <summary>
+    /// The library's jobs through BlueTooth on the stand-in dongle, opened as a program on Linux
+    /// opens it: InitPort, the dongle's port put on ComList, OpenDev.
+    /// </summary>
+    public class BlueToothTests : IDisposable
+    {
+        private const string Lamp = "11:22:33:44:55:66", Gauge = "AA:BB:CC:DD:EE:01";
+        private readonly Dongle dongle = new Dongle(300, ("LAMP", Lamp), ("GAUGE", Gauge));
+        private readonly BlueTooth ble = new BlueTooth();
+        private readonly ConcurrentQueue<(BlueCmdCode, byte)> events = new ConcurrentQueue<(BlueCmdCode, byte)>();
+        private readonly ConcurrentQueue<(string, string)> found = new ConcurrentQueue<(string, string)>();
+
+        public BlueToothTests()
+        {
+            ble.EventChanged += (sender, bleEvent, status) => events.Enqueue((bleEvent, status));
+            ble.DiscoveryChanged += (sender, name, address) => found.Enqueue((name, address));
+            ble.InitPort();
+            ble.ComList.Add(dongle.PortName);
+            ble.OpenDev();
+            // The terminate-link request that follows init is refused: nothing is linked yet.
+            Wait(() => Seen(BlueCmdCode.ExtentionCommandStatus, 0x14), "init and its terminate link");
+        }
+
+        public void Dispose()
+        {
+            ble.Dispose();
+            dongle.Dispose();
+        }
+
+        private bool Seen(BlueCmdCode bleEvent, byte status) => events.Contains((bleEvent, status));
+
+        private static void Wait(Func<bool> done, string what)
+        {
+            Assert.True(SpinWait.SpinUntil(done, 5000), "timed out waiting for " + what);
+        }
+
+        private ushort[] Sent() => dongle.Received.Select(frame => BitConverter.ToUInt16(frame, 1)).ToArray();
+
+        [Fact]
+        public void OpenDevInitsTheDongleThenTerminatesAnyLink()
+        {
+            Assert.True(ble.SerialPortIsOpen);
+            Assert.Equal(new ushort[] { 0xFE00, 0xFE0A }, Sent());
+            Assert.Equal(new[] { (BlueCmdCode.ExtentionCommandStatus, (byte)0), (BlueCmdCode.DeviceInitDone, (byte)0),
+                (BlueCmdCode.ExtentionCommandStatus, (byte)0x14) }, events);
+        }
+
+        [Fact]
+        public void DiscoveryReportsEachPeripheralFromBothLayoutsAndCanBeCancelled()
+        {
+            ble.Discovery();
+            Assert.True(ble.isDiscoveryDev);
+            Wait(() => Seen(BlueCmdCode.DeviceDiscoveryDone, 0), "discovery done");
+            Assert.False(ble.isDiscoveryDev);
+            Assert.Equal(new[] { ("LAMP", Lamp), ("LAMP", Lamp), ("GAUGE", Gauge), ("GAUGE", Gauge) }, found);
+
+            ble.Discovery();
+            ble.DisDiscovery();
+            Assert.False(ble.isDiscoveryDev);
+            Wait(() => events.Count(e => e.Item1 == BlueCmdCode.DeviceDiscoveryDone) == 2, "the cancel's discovery done");
+            Assert.Equal(new ushort[] { 0xFE04, 0xFE04, 0xFE05 }, Sent().Skip(2));
+        }
+
+        [Fact]
+        public void SplitAndJoinedFramesParseOnceEach()
+        {
+            byte[] status = { 0x04, 0xFF, 0x06, 0x7F, 0x06, 0x00, 0x04, 0xFE, 0x00 };
+            byte[] done = { 0x04, 0xFF, 0x04, 0x01, 0x06, 0x00, 0x00 };
+            byte[] refused = { 0x04, 0xFF, 0x06, 0x7F, 0x06, 0x12, 0x05, 0xFE, 0x00 };
+            events.Clear();
+            dongle.Send(status.Take(4).ToArray());
+            Thread.Sleep(100);
+            dongle.Send(status.Skip(4).Concat(done).Concat(refused).ToArray());
+            Wait(() => events.Count == 3, "three events");
+            Thread.Sleep(100);
+            Assert.Equal(new[] { (BlueCmdCode.ExtentionCommandStatus, (byte)0), (BlueCmdCode.DeviceDiscoveryDone, (byte)0),
+                (BlueCmdCode.ExtentionCommandStatus, (byte)0x12) }, events);
+        }
+    }
+}
