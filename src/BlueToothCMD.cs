@@ -44,9 +44,9 @@ namespace ZenneZa
         public static byte[] SendBytes(byte[] bytes,UInt16 writeHandle)
         {
             // Length byte equals the data length plus 4, shown in two hex digits. Data longer than
-            // 251 bytes makes a three-digit length and breaks the frame. The handle is written as
-            // "X4" text, so its bytes appear high byte first in the frame.
-            string bytestr = "01 92 FD " + (bytes.Length + 4).ToString("X2") + " 00 " + writeHandle.ToString("X4") + " 00" + Tools.ByteToHex(bytes);
+            // 251 bytes makes a three-digit length and breaks the frame. Connection handle 00 00,
+            // then the attribute handle low byte first.
+            string bytestr = "01 92 FD " + (bytes.Length + 4).ToString("X2") + " 00 00 " + (writeHandle & 0xFF).ToString("X2") + " " + (writeHandle >> 8).ToString("X2") + " " + Tools.ByteToHex(bytes);
             return hexTobyte(bytestr);
         }
         /// <summary>
