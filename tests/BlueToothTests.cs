@@ -45,6 +45,12 @@ namespace ZenneZa.Tests
 
         private ushort[] Sent() => dongle.Received.Select(frame => BitConverter.ToUInt16(frame, 1)).ToArray();
 
+        /// <summary>Waits until the library has looked for its write handle after the nth link.</summary>
+        private void WaitForWriteHandle(int links)
+        {
+            Wait(() => events.Count(e => e == (BlueCmdCode.FindInfoRsp, 0x1A)) == links, "the write handle");
+        }
+
         [Fact]
         public void OpenDevInitsTheDongleThenTerminatesAnyLink()
         {
@@ -84,6 +90,74 @@ namespace ZenneZa.Tests
             Thread.Sleep(100);
             Assert.Equal(new[] { (BlueCmdCode.ExtentionCommandStatus, (byte)0), (BlueCmdCode.DeviceDiscoveryDone, (byte)0),
                 (BlueCmdCode.ExtentionCommandStatus, (byte)0x12) }, events);
+        }
+
+        [Fact]
+        public void ConnectDevLinksFindsTheWriteHandleAndGetsTheValueBack()
+        {
+            byte[] value = { 0x88, 0x06, 0x01 };
+            var data = new ConcurrentQueue<(byte[], ushort)>();
+            ble.DataChanged += (sender, bytes, handle) => data.Enqueue((bytes, handle));
+            // Before the link parameter update, the library still writes to its default handle.
+            ble.EventChanged += (sender, bleEvent, status) =>
+            {
+                if (bleEvent == BlueCmdCode.EstablishLink)
+                    ble.SendBleByte(value);
+            };
+            ble.ConnectDev(Lamp);
+            WaitForWriteHandle(1);
+            Assert.True(ble.IsConnect);
+            Assert.True(Seen(BlueCmdCode.ErrorRsp, 0));
+            ble.SendBleByte(value);
+            Wait(() => data.Count == 1, "the notification");
+            Assert.Equal(value, data.Single().Item1);
+            Assert.Equal(0x0013, data.Single().Item2);
+            var writes = dongle.Received.Where(frame => frame[1] == 0x92).Select(frame => Tools.ByteToHex(frame.Skip(6).ToArray()));
+            Assert.Equal(new[] { "15 00 01 00 ", "12 00 88 06 01 ", "15 00 01 00 ", "10 00 88 06 01 " }, writes);
+        }
+
+        [Fact]
+        public void ConnectDevCancelsARunningScanAndSendsNothingWithoutAnAddress()
+        {
+            ble.ConnectDev("");
+            ble.Discovery();
+            ble.ConnectDev(Lamp);
+            WaitForWriteHandle(1);
+            Assert.Equal(new ushort[] { 0xFE04, 0xFE05, 0xFE09 }, Sent().Skip(2).Take(3));
+        }
+
+        [Fact]
+        public void ALostPeripheralIsReconnectedButADisconnectIsNot()
+        {
+            ble.ConnectDev(Lamp);
+            WaitForWriteHandle(1);
+            dongle.LosePeripheral();
+            WaitForWriteHandle(2);
+            Assert.Equal(2, Sent().Count(opcode => opcode == 0xFE09));
+            ble.DisConnectDev();
+            Wait(() => events.Count(e => e.Item1 == BlueCmdCode.TerminateLink) == 2, "terminate link");
+            Thread.Sleep(200);
+            Assert.False(ble.IsConnect);
+            Assert.Equal(2, Sent().Count(opcode => opcode == 0xFE09));
+        }
+
+        [Fact]
+        public void SendBleByteWritesTheHandleGivenLowByteFirst()
+        {
+            ble.SendBleByte(new byte[] { 0x88, 0x06, 0x01 }, 0x0123);
+            Wait(() => events.Count(e => e == (BlueCmdCode.ExtentionCommandStatus, 0x14)) == 2, "the write");
+            Assert.Equal(new byte[] { 0x01, 0x92, 0xFD, 0x07, 0x00, 0x00, 0x23, 0x01, 0x88, 0x06, 0x01 }, dongle.Received[2]);
+        }
+
+        [Fact]
+        public void ColseDevAndDisposeCloseThePort()
+        {
+            Assert.False(ble.ColseDev());
+            Assert.False(ble.SerialPortIsOpen);
+            Assert.True(ble.OpenDev());
+            Wait(() => events.Count(e => e == (BlueCmdCode.ExtentionCommandStatus, 0x14)) == 2, "init again");
+            ble.Dispose();
+            Assert.False(ble.SerialPortIsOpen);
         }
     }
 }
