@@ -3,8 +3,8 @@ using System.IO;
 namespace ZenneZa
 {
     /// <summary>
-    /// Only Write appends to the log file. WriteLine does nothing, so messages sent through
-    /// Trace.WriteLine are not written here.
+    /// Write appends to the log file; WriteLine appends the message and a line end, so messages
+    /// sent through Trace.WriteLine are written here.
     /// </summary>
     public class MyTraceListener: System.Diagnostics.TraceListener
     {
@@ -16,6 +16,7 @@ namespace ZenneZa
 
         public override void WriteLine(string message)
         {
+            Write(message + System.Environment.NewLine);
         }
     }
 }
