@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -158,6 +159,38 @@ namespace ZenneZa.Tests
             Wait(() => events.Count(e => e == (BlueCmdCode.ExtentionCommandStatus, 0x14)) == 2, "init again");
             ble.Dispose();
             Assert.False(ble.SerialPortIsOpen);
+        }
+
+        /// <summary>A UI target, as a WinForms Control is: calls are posted to its own thread.</summary>
+        private class UiTarget : ISynchronizeInvoke
+        {
+            public readonly ConcurrentQueue<(Delegate, object[])> Posted = new ConcurrentQueue<(Delegate, object[])>();
+            public readonly ConcurrentQueue<int> Threads = new ConcurrentQueue<int>();
+            public bool InvokeRequired => true;
+            public IAsyncResult BeginInvoke(Delegate method, object[] args)
+            {
+                Posted.Enqueue((method, args));
+                return null;
+            }
+            public object EndInvoke(IAsyncResult result) => throw new NotSupportedException();
+            public object Invoke(Delegate method, object[] args) => throw new NotSupportedException();
+            public void Found(object sender, string devname, string address) => Threads.Enqueue(Environment.CurrentManagedThreadId);
+        }
+
+        [Fact]
+        public void HandlersOfAUiTargetAreCalledThroughItsBeginInvoke()
+        {
+            var target = new UiTarget();
+            ble.DiscoveryChanged += target.Found;
+            ble.Discovery();
+            Wait(() => Seen(BlueCmdCode.DeviceDiscoveryDone, 0), "discovery done");
+            Assert.Empty(target.Threads);
+            Assert.Empty(found);
+            Assert.Equal(4, target.Posted.Count);
+            foreach (var (method, args) in target.Posted)
+                method.DynamicInvoke(args);
+            Assert.Equal(Enumerable.Repeat(Environment.CurrentManagedThreadId, 4), target.Threads);
+            Assert.Equal(4, found.Count);
         }
     }
 }
