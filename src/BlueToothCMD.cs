@@ -46,7 +46,7 @@ namespace ZenneZa
             // Length byte equals the data length plus 4, shown in two hex digits. Data longer than
             // 251 bytes makes a three-digit length and breaks the frame. Connection handle 00 00,
             // then the attribute handle low byte first.
-            string bytestr = "01 92 FD " + (bytes.Length + 4).ToString("X2") + " 00 00 " + (writeHandle & 0xFF).ToString("X2") + " " + (writeHandle >> 8).ToString("X2") + " " + Tools.ByteToHex(bytes);
+            string bytestr = "01 92 FD " + (bytes.Length + 4).ToString("X2") + " 00 00 " + Tools.ByteToHex(new byte[] { (byte)writeHandle, (byte)(writeHandle >> 8) }) + Tools.ByteToHex(bytes);
             return hexTobyte(bytestr);
         }
         /// <summary>
