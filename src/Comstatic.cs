@@ -13,12 +13,12 @@ namespace ZenneZa
         /// 关闭服务注册表程序
         /// </summary>
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Ansi, ExactSpelling = true)]
-        private static extern int RegCloseKey(int hKey);
+        private static extern int RegCloseKey(IntPtr hKey);
         [DllImport("advapi32.dll", EntryPoint = "RegOpenKeyA", SetLastError = true, CharSet = CharSet.Ansi, ExactSpelling = true)]
-        private static extern int RegOpenKey(uint hKey, string lpSubKey, ref int phkResult);
+        private static extern int RegOpenKey(IntPtr hKey, string lpSubKey, ref IntPtr phkResult);
         [DllImport("advapi32.dll", EntryPoint = "RegEnumValueA", SetLastError = true, CharSet = CharSet.Ansi, ExactSpelling = true)]
-        private static extern int RegEnumValue(int hKey, int dwIndex, [MarshalAs(UnmanagedType.VBByRefStr)]ref String lpValueName
-        , ref int lpcbValueName, int lpReserved, int lpType, [MarshalAs(UnmanagedType.VBByRefStr)]ref String lpData, ref int lpcbData);
+        private static extern int RegEnumValue(IntPtr hKey, int dwIndex, [MarshalAs(UnmanagedType.VBByRefStr)]ref String lpValueName
+        , ref int lpcbValueName, IntPtr lpReserved, IntPtr lpType, [MarshalAs(UnmanagedType.VBByRefStr)]ref String lpData, ref int lpcbData);
         /// <summary>
         /// Reads current port names from the SERIALCOMM registry key through ANSI registry calls.
         /// Returns an empty array, never null.
@@ -28,9 +28,9 @@ namespace ZenneZa
             string[] serialPortNames = null;
             List<string> comarray = new List<string>();
             // This is the HKEY_LOCAL_MACHINE root handle.
-            uint nRet = 0x80000002;
+            IntPtr nRet = new IntPtr(unchecked((int)0x80000002));
 
-            int lphKey = -1;
+            IntPtr lphKey = IntPtr.Zero;
             int num2 = RegOpenKey(nRet, @"Hardware\DEVICEMAP\SERIALCOMM", ref lphKey);
             System.Diagnostics.Trace.WriteLine("Comstatic:30 lines,RegOpenKey:" + num2 + "\tstatus:true");
             try
@@ -46,7 +46,7 @@ namespace ZenneZa
                     int lpcbValueName = num4;
                     int lpcbData = num4;
                     string lpData = "".PadRight(num4, ' ');
-                    while (RegEnumValue(lphKey, num3, ref lpValueName, ref lpcbValueName, 0, 0, ref lpData, ref lpcbData) != num5)
+                    while (RegEnumValue(lphKey, num3, ref lpValueName, ref lpcbValueName, IntPtr.Zero, IntPtr.Zero, ref lpData, ref lpcbData) != num5)
                     {
                         if (lpcbData > 0)
                         {
