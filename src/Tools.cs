@@ -25,11 +25,11 @@ namespace ZenneZa
             {
                 RegistryKey rk1 = Registry.LocalMachine;
                 System.Diagnostics.Trace.WriteLine("Tools:24 lines,RegistryKey_rk1:" + rk1.Name + "\tStatus:true");
-                RegistryKey rk2 = rk1.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum");
+                using RegistryKey rk2 = rk1.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum");
                 System.Diagnostics.Trace.WriteLine("Tools:26 lines,RegistryKey_rk2:" + rk2.Name + "\tStatus:true");
                 foreach (string s3 in rk2.GetSubKeyNames())
                 {
-                    RegistryKey rk3 = rk2.OpenSubKey(s3);
+                    using RegistryKey rk3 = rk2.OpenSubKey(s3);
                     if (s3 == "USB")
                         System.Diagnostics.Trace.WriteLine("Tools:31 lines, Find USB:" + s3 + "\tStatus:true");
                     foreach (string s in rk3.GetSubKeyNames())
@@ -37,12 +37,12 @@ namespace ZenneZa
                         if (_rx.Match(s).Success)
                         {
                             System.Diagnostics.Trace.WriteLine("Tools:36 lines,_rx.Match:" + s + "\tStatus:true");
-                            RegistryKey rk4 = rk3.OpenSubKey(s);
+                            using RegistryKey rk4 = rk3.OpenSubKey(s);
                             foreach (string s2 in rk4.GetSubKeyNames())
                             {
-                                RegistryKey rk5 = rk4.OpenSubKey(s2);
+                                using RegistryKey rk5 = rk4.OpenSubKey(s2);
                                 // An instance without a "Device Parameters" key is skipped.
-                                RegistryKey rk6 = rk5.OpenSubKey("Device Parameters");
+                                using RegistryKey rk6 = rk5.OpenSubKey("Device Parameters");
                                 if (rk6 == null)
                                     continue;
                                 System.Diagnostics.Trace.WriteLine("Tools:42 lines,Device Parameters:" + rk6.Name + "\tStatus:true");

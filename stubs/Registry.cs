@@ -10,7 +10,7 @@ namespace Microsoft.Win32
             new RegistryKey(Path.Combine(Path.GetTempPath(), "registry"), "HKEY_LOCAL_MACHINE");
     }
 
-    internal class RegistryKey
+    internal class RegistryKey : System.IDisposable
     {
         private readonly string folder;
 
@@ -40,6 +40,11 @@ namespace Microsoft.Win32
         {
             string path = Path.Combine(folder, name);
             return File.Exists(path) ? File.ReadAllText(path) : null;
+        }
+
+        // A folder holds no handle, so there is nothing to release.
+        public void Dispose()
+        {
         }
     }
 }
