@@ -28,25 +28,25 @@ namespace ZenneZa
             string[] serialPortNames = null;
             List<string> comarray = new List<string>();
             // This is the HKEY_LOCAL_MACHINE root handle.
-            IntPtr nRet = new IntPtr(unchecked((int)0x80000002));
+            IntPtr hKeyLocalMachine = new IntPtr(unchecked((int)0x80000002));
 
             IntPtr lphKey = IntPtr.Zero;
-            int num2 = RegOpenKey(nRet, @"Hardware\DEVICEMAP\SERIALCOMM", ref lphKey);
-            System.Diagnostics.Trace.WriteLine("Comstatic:30 lines,RegOpenKey:" + num2 + "\tstatus:true");
+            int openResult = RegOpenKey(hKeyLocalMachine, @"Hardware\DEVICEMAP\SERIALCOMM", ref lphKey);
+            System.Diagnostics.Trace.WriteLine("Comstatic:30 lines,RegOpenKey:" + openResult + "\tstatus:true");
             try
             {
-                if (num2 == 0)
+                if (openResult == 0)
                 {
-                    int num3 = 0;
-                    int num4 = 0xff;
+                    int index = 0;
+                    int bufferSize = 0xff;
                     // 0x103 is ERROR_NO_MORE_ITEMS, which ends the enumeration. Any other error
                     // code keeps the loop going.
-                    int num5 = 0x103;
-                    string lpValueName = "".PadRight(num4, ' ');
-                    int lpcbValueName = num4;
-                    int lpcbData = num4;
-                    string lpData = "".PadRight(num4, ' ');
-                    while (RegEnumValue(lphKey, num3, ref lpValueName, ref lpcbValueName, IntPtr.Zero, IntPtr.Zero, ref lpData, ref lpcbData) != num5)
+                    int errorNoMoreItems = 0x103;
+                    string lpValueName = "".PadRight(bufferSize, ' ');
+                    int lpcbValueName = bufferSize;
+                    int lpcbData = bufferSize;
+                    string lpData = "".PadRight(bufferSize, ' ');
+                    while (RegEnumValue(lphKey, index, ref lpValueName, ref lpcbValueName, IntPtr.Zero, IntPtr.Zero, ref lpData, ref lpcbData) != errorNoMoreItems)
                     {
                         if (lpcbData > 0)
                         {
@@ -65,12 +65,12 @@ namespace ZenneZa
                                 comarray.Add(temcom);
                             }
                         }
-                        num3++;
-                        lpValueName = "".PadRight(num4, ' ');
-                        lpcbValueName = num4;
+                        index++;
+                        lpValueName = "".PadRight(bufferSize, ' ');
+                        lpcbValueName = bufferSize;
                         // The buffers are reset before each call because the API overwrites the
                         // size arguments.
-                        lpcbData = num4;
+                        lpcbData = bufferSize;
                     }
                 }
             }
@@ -80,7 +80,7 @@ namespace ZenneZa
             }
             finally
             {
-                if (num2 == 0)
+                if (openResult == 0)
                     RegCloseKey(lphKey);
             }
             if (comarray.Count == 0)
