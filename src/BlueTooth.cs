@@ -202,8 +202,7 @@ namespace ZenneZa
                             var args = new object[] { this, bleobjc.DataValue, bleobjc.Handle };
                             // If marshalling was not needed, the handler is called directly on
                             // this thread, as for DiscoveryChanged and EventChanged.
-                            bool isD = DelegateInvoke(DataChanged, args);
-                            if (!isD)
+                            if (!DelegateInvoke(DataChanged, args))
                             {
                                 DataChanged(this, bleobjc.DataValue, bleobjc.Handle);
                             }
@@ -226,11 +225,11 @@ namespace ZenneZa
                         isConnect = false;
                         // Automatic reconnect happens only when a target address is known and the
                         // user did not ask to disconnect.
-                        if (conncetAddress != null && conncetAddress!="" && !userdis)
+                        if (connectAddress != null && connectAddress!="" && !userdis)
                         {
                             if (isdebug)
                                 Console.WriteLine("设备重连");
-                            ConnectDev(conncetAddress);
+                            ConnectDev(connectAddress);
                         }
                         break;
                     case BlueCmdCode.FindInfoRsp:
@@ -288,7 +287,7 @@ namespace ZenneZa
         public void ConnectDev(string address)
         {
             userdis = false;
-            conncetAddress = address;
+            connectAddress = address;
             // The dongle is told to cancel an active scan before connecting. The 100 ms pause
             // gives the cancel time to take effect before the connect request.
             if (isDiscovery)
@@ -359,7 +358,7 @@ namespace ZenneZa
         private bool isDiscovery;
         public bool isDiscoveryDev { get { return isDiscovery; } }
         private bool isConnect;
-        private string conncetAddress;
+        private string connectAddress;
         private bool userdis;
         private bool isdebug;
         public void WriteHandle()
