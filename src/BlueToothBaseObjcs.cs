@@ -48,27 +48,27 @@ namespace ZenneZa
                 // the address reads most significant byte first.
                 Array.Copy(bytes, 8, dev, 0, dev.Length);
 
-                int temp = 0;
+                int nameLengthOffset = 0;
                 // When byte 6 is 0x04, the name length is read at offset 16. Otherwise it is read
                 // at offset 23, but only if the frame is longer than 23 bytes.
                 if (bytes[6] == 0x04)
-                { temp = dev.Length + 8 + 2; }
+                { nameLengthOffset = dev.Length + 8 + 2; }
                 else
                 {
                     if (bytes.Length > 23)
                     {
-                        temp = 23;
+                        nameLengthOffset = 23;
                     }
                 }
-                if (temp > 0 && temp < bytes.Length)
+                if (nameLengthOffset > 0 && nameLengthOffset < bytes.Length)
                 {
-                    int devnamelong = bytes[temp];
-                    if (devnamelong > 0 && bytes.Length >= temp + 1 + devnamelong)
+                    int devnamelong = bytes[nameLengthOffset];
+                    if (devnamelong > 0 && bytes.Length >= nameLengthOffset + 1 + devnamelong)
                     {
                         // The name length byte counts the type byte that follows it, so the name
                         // is one byte shorter and starts two bytes after the length.
                         byte[] devname = new byte[devnamelong - 1];
-                        Array.Copy(bytes, temp + 2, devname, 0, devname.Length);
+                        Array.Copy(bytes, nameLengthOffset + 2, devname, 0, devname.Length);
                         DevName = Encoding.ASCII.GetString(devname);
                         Array.Reverse(dev);
                         DevAddress = Tools.ByteToHex(dev, ":");
@@ -102,8 +102,8 @@ namespace ZenneZa
                         for (int i = 4; i + 3 < Data.Length; i += 4)
                         {
                             UInt16 handleid = BitConverter.ToUInt16(Data, i);
-                            UInt16 v = BitConverter.ToUInt16(Data, i + 2);
-                            if (v == 0xFFF1)
+                            UInt16 type = BitConverter.ToUInt16(Data, i + 2);
+                            if (type == 0xFFF1)
                             {
                                 writeHandle = handleid;
                             }
