@@ -47,7 +47,7 @@ namespace ZenneZa
                                     continue;
                                 System.Diagnostics.Trace.WriteLine("Tools:42 lines,Device Parameters:" + rk6.Name + "\tStatus:true");
                                 comports.Add((string)rk6.GetValue("PortName"));
-                                System.Diagnostics.Trace.WriteLine("Tools:44 lines,PortName:" + (string)rk6.GetValue("PortName") + "\tStatus:true");
+                                System.Diagnostics.Trace.WriteLine("Tools:44 lines,PortName:" + rk6.GetValue("PortName") + "\tStatus:true");
                             }
                         }
                     }
@@ -88,9 +88,9 @@ namespace ZenneZa
         public static string ByteToHex(byte[] bytes, string str)
         {
             string txt = "";
-            foreach (byte _bytes in bytes)
+            foreach (byte b in bytes)
             {
-                txt += _bytes.ToString("X2") + str;
+                txt += b.ToString("X2") + str;
             }
             return txt;
         }
