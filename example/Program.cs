@@ -8,7 +8,7 @@ using ZenneZa.Stubs;
 namespace ZenneZa.Example
 {
     /// <summary>
-    /// Runs the library's jobs on the stand-in dongle:
+    /// Runs the library on the stand-in dongle:
     /// dotnet run --project example -- "&lt;hex bytes&gt;" NAME=ADDRESS [NAME=ADDRESS ...]
     /// </summary>
     class Program

@@ -9,7 +9,7 @@ using ZenneZa.Stubs;
 namespace ZenneZa.Tests
 {
     /// <summary>
-    /// The library's jobs through BlueTooth on the stand-in dongle, opened as a program on Linux
+    /// What the library does, through BlueTooth on the stand-in dongle, opened as a program on Linux
     /// opens it: InitPort, the dongle's port put on ComList, OpenDev.
     /// </summary>
     public class BlueToothTests : IDisposable

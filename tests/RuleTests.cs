@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ZenneZa.Tests
 {
-    /// <summary>The rules that the jobs rest on, where no job's test takes their path.</summary>
+    /// <summary>Parser, struct-reading and trace-log rules that the BlueTooth tests do not reach.</summary>
     public class RuleTests
     {
         [Fact]
